@@ -34,7 +34,9 @@ namespace ALVOVIA.Service.Core.Services
 
         public ALVOVIA.Data.IDBService GetDBService()
         {
-            return GetService<ALVOVIA.Data.IDBService>();
+            // Resolved in a scope of its own, so the root provider keeps no reference to it; the
+            // caller disposes it.
+            return CreateScope().ServiceProvider.GetRequiredService<ALVOVIA.Data.IDBService>();
         }
         protected override void OnDispose()
         {

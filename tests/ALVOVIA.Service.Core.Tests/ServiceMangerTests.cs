@@ -87,6 +87,8 @@ namespace ALVOVIA.Service.Core.Tests
 
             Assert.Equal(5, _database.Connections);
             Assert.Equal(5, _database.Disposed);
+            GC.Collect();
+            Assert.False(_database.Last.IsAlive);
         }
 
         [Fact]
