@@ -20,23 +20,17 @@ namespace ALVOVIA.Service.Core.Services.Internal
         /// </summary>
         public async Task<List<T>> GetEntityDataListAsync<T>(string query, List<DBParameter> parameters, Func<IDataReader, Task<T>> selectorAsync, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            List<T> items = new List<T>();
             using (var dbService = GetDBService())
             {
-                items = await dbService.GetEntityDataListAsync<T>(query, parameters, selectorAsync, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataListAsync<T>(query, parameters, selectorAsync, commandBehavior, commandTimeout);
             }
-
-            return items;
         }
         public async Task<List<T>> GetEntityDataListAsync<T>(string query, List<DBParameter> parameters, Func<IDataReader, T> selector, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            List<T> items = new List<T>();
             using (var dbService = GetDBService())
             {
-                items = await dbService.GetEntityDataListAsync<T>(query, parameters, selector, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataListAsync<T>(query, parameters, selector, commandBehavior, commandTimeout);
             }
-
-            return items;
         }
 
         /// <summary>
@@ -65,45 +59,31 @@ namespace ALVOVIA.Service.Core.Services.Internal
         /// </summary>
         public async Task<List<T>> GetEntityDataListAsync<T>(string query, List<DBParameter> parameters = null, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30) where T : new()
         {
-            List<T> items = new List<T>();
             using (var dbService = GetDBService())
             {
-                items = await dbService.GetEntityDataListAsync<T>(query, parameters, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataListAsync<T>(query, parameters, commandBehavior, commandTimeout);
             }
-
-            return items;
         }
         public async Task<T> GetEntityDataAsync<T>(string query, List<DBParameter> parameters, Func<IDataReader, Task<T>> selectorAsync, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            T item;
             using (var dbService = GetDBService())
             {
-                item = await dbService.GetEntityDataAsync<T>(query, parameters, selectorAsync, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataAsync<T>(query, parameters, selectorAsync, commandBehavior, commandTimeout);
             }
-
-            return item;
         }
         public async Task<T> GetEntityDataAsync<T>(string query, List<DBParameter> parameters, Func<IDataReader, T> selector, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            T item;
             using (var dbService = GetDBService())
             {
-                item = await dbService.GetEntityDataAsync<T>(query, parameters, selector, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataAsync<T>(query, parameters, selector, commandBehavior, commandTimeout);
             }
-
-            return item;
         }
         public async Task<T> GetEntityDataAsync<T>(string query, List<DBParameter> parameters = null, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30) where T : new()
         {
-            T item;
-
             using (var dbService = GetDBService())
-
             {
-                item = await dbService.GetEntityDataAsync<T>(query, parameters, commandBehavior, commandTimeout);
+                return await dbService.GetEntityDataAsync<T>(query, parameters, commandBehavior, commandTimeout);
             }
-
-            return item;
         }
         /// <summary>
         /// Here the parameters are a params array passed through unchanged. A
@@ -129,49 +109,35 @@ namespace ALVOVIA.Service.Core.Services.Internal
         /// </summary>
         public List<T> GetEntityDataList<T>(string query, List<DBParameter> parameters, Func<IDataReader, T> selector, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            List<T> items = new List<T>();
             using (var dbService = GetDBService())
             {
-                items = dbService.GetEntityDataList<T>(query, parameters, selector, commandBehavior, commandTimeout);
+                return dbService.GetEntityDataList<T>(query, parameters, selector, commandBehavior, commandTimeout);
             }
-
-            return items;
         }
 
 
         public List<T> GetEntityDataList<T>(string query, List<DBParameter> parameters = null, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30) where T : new()
         {
-            List<T> items = new List<T>();
             using (var dbService = GetDBService())
             {
-                items = dbService.GetEntityDataList<T>(query, parameters, commandBehavior, commandTimeout);
+                return dbService.GetEntityDataList<T>(query, parameters, commandBehavior, commandTimeout);
             }
-
-            return items;
         }
 
         public T GetEntityData<T>(string query, List<DBParameter> parameters, Func<IDataReader, T> selector, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30)
         {
-            T item;
-            item = default(T);
             using (var dbService = GetDBService())
             {
-                item = dbService.GetEntityData<T>(query, parameters, selector, commandBehavior, commandTimeout);
+                return dbService.GetEntityData<T>(query, parameters, selector, commandBehavior, commandTimeout);
             }
-
-            return item;
         }
 
         public T GetEntityData<T>(string query, List<DBParameter> parameters = null, CommandBehavior commandBehavior = CommandBehavior.Default, int commandTimeout = 30) where T : new()
         {
-            T item;
-            item = default(T);
             using (var dbService = GetDBService())
             {
-                item = dbService.GetEntityData<T>(query, parameters, commandBehavior, commandTimeout);
+                return dbService.GetEntityData<T>(query, parameters, commandBehavior, commandTimeout);
             }
-
-            return item;
         }
 
         public int ExecuteSqlCommand(string query, params object[] parameters)
