@@ -69,10 +69,10 @@ namespace ALVOVIA.Service.Core.Services
             var key = $"{connectionKey}-{isReadOnly ?? false}";
 
             if (_dbUtils.Keys.Contains(key)) return _dbUtils[key];
-            var _dbUtil = new DBContextUtilsFactory(this, connectionKey, isReadOnly);
-            _dbUtils.Add(key, _dbUtil);
+            var dbUtil = new DBContextUtilsFactory(this, connectionKey, isReadOnly);
+            _dbUtils.Add(key, dbUtil);
 
-            return _dbUtil;
+            return dbUtil;
         }
 
         public ALVOVIA.Data.IDBService GetDBService(string connectionKey, bool? isReadOnly = null)
@@ -87,8 +87,8 @@ namespace ALVOVIA.Service.Core.Services
         {
             if (_dbUtils != null)
             {
-                foreach (var _dbUtil in _dbUtils)
-                    (_dbUtil.Value as IDisposable)?.Dispose();
+                foreach (var dbUtil in _dbUtils.Values)
+                    (dbUtil as IDisposable)?.Dispose();
 
                 _dbUtils.Clear(); _dbUtils = null;
             }
